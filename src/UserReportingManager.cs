@@ -9,7 +9,6 @@ using TMPro;
 using UnityEngine.EventSystems;
 using System;
 using System.Collections;
-using UnityEngine.Serialization;
 
 
 public class UserReportingManager : MonoBehaviour
