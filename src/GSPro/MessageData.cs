@@ -32,6 +32,49 @@ namespace GSPro
         public string ClubDirectionImpact;
         public string ClubDynamicLoft;
         public string APIversion;
+        public BalllData BallData;
+        public ClubData ClubData;
+        public ShotDataOptions ShotDataOptions;
+    }
+
+    [Serializable]
+    public class BalllData
+    {
+        public float Speed;
+        public float VLA;
+        public float HLA;
+        public float TotalSpin;
+        public float SpinAxis;
+        public float BackSpin;
+        public float SideSpin;
+    }
+
+    [Serializable]
+    public class ClubData
+    {
+        public float Path;
+        public float FaceToTarget;
+        public float AngleOfAttack;
+        public float Loft;
+    }
+
+    [Serializable]
+    public class ShotDataOptions
+    {
+        public bool ContainsBallData;
+        public bool ContainsClubData;
+        public bool LaunchMonitorIsReady;
+        public bool LaunchMonitorBallDetected;
+        public bool IsHeartBeat;
+    }
+
+    [Serializable]
+    public class Player
+    {
+        public string Handed;
+        public string Club;
+        public float DistanceToTarget;
+        public string Surface;
     }
 
     [Serializable]
