@@ -19,8 +19,8 @@ namespace Velsalio.Services
         /// </summary>
         void OnReadyData(bool hasFind, bool isReady);
         /// <summary>
-        /// SQGConnector passes speed, horizontal angle, vertical angle, spin, spin axis, sidespin,
-        /// then backspin, in that order.
+        /// SQGConnector passes speed, vertical angle, horizontal angle, spin, spin axis, backspin,
+        /// then sidespin, in that order.
         /// </summary>
         void OnShotData(float speed, float angle, float dir, float srate, float saxis, float sback, float sside);
         void OnClubData(float path, float faceAngle, float attackAngle, float dynamicLoft);

@@ -439,7 +439,7 @@ namespace Velsalio.Services
                                 if (m_Handlers != null)
                                 {
                                     for (int i = 0; i < m_Handlers.Count; i++)
-                                        m_Handlers[i].OnShotData(speedMph, hAngleDeg, vAngleDeg, spinRpm, spinAxisDeg, sidespinRpm, backspinRpm);
+                                        m_Handlers[i].OnShotData(speedMph, vAngleDeg, hAngleDeg, spinRpm, spinAxisDeg, backspinRpm, sidespinRpm);
                                 }
 
                                 // Requests club data, waits 100 ms, then disarms detection with
