@@ -411,9 +411,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
             UpdateConsoleLog("Connected AwsomeGolf");
             awsomeConnectButton.enabled = false;
 
-            // isConnected is already true here, so this runs only if the connector flag has not
-            // yet caught up with the event.
-            if (isConnected && !m_AwsomeConnector.IsConnected)
+            if (isConnected && m_AwsomeConnector.IsConnected)
             {
                 // Heartbeat every 10 seconds on a worker thread; it ends once the connector
                 // reports disconnected.
