@@ -19,6 +19,9 @@ namespace Velsalio.Services
         [SerializeField]
         private Button versionButton;
 
+        [SerializeField]
+        private string configURL = "https://api.sensor-vendor.example/v1/config";
+
         void Awake()
         {
             versionButton.onClick.AddListener(() =>
@@ -36,9 +39,7 @@ namespace Velsalio.Services
             string clientVersion = GetClientVersion();
             string serverVersion = string.Empty;
 
-            string url = "https://api.sensor-vendor.example/v1/config";
-
-            using (UnityWebRequest webRequest = UnityWebRequest.Get(url))
+            using (UnityWebRequest webRequest = UnityWebRequest.Get(configURL))
             {
 
                 yield return webRequest.SendWebRequest();
@@ -72,8 +73,7 @@ namespace Velsalio.Services
 
             if (NeedUpdate(clientVersion, serverVersion))
             {
-                // Shows the client's own version, not the server's.
-                UpdateVersionText($"The new version available!!   v{clientVersion}", true);
+                UpdateVersionText($"The new version available!!   v{serverVersion}", true);
             }
             else
             {
@@ -110,8 +110,8 @@ namespace Velsalio.Services
             string[] clientParts = clientVersion.Split('.');
             string[] serverParts = serverVersion.Split('.');
 
-            // Only the shared number of parts is compared, so "1.2" against "1.2.1" gives false.
-            for (int i = 0; i < System.Math.Min(clientParts.Length, serverParts.Length); i++)
+            // A missing part counts as 0, so "1.2" against "1.2.1" gives true.
+            for (int i = 0; i < System.Math.Max(clientParts.Length, serverParts.Length); i++)
             {
                 // int.Parse throws on a non-numeric part such as "1.2b".
                 int part1 = i < clientParts.Length ? int.Parse(clientParts[i]) : 0;
