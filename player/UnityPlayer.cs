@@ -87,9 +87,14 @@ public class UnityPlayer
         Destroy(Object.FindObjectsOfType<GameObject>(true));
     }
 
+    public GameObject Find(string name)
+    {
+        return Object.FindObjectsOfType<GameObject>(true).First(go => go.name.ToLowerInvariant() == name.ToLowerInvariant());
+    }
+
     public T Find<T>(string name)
     {
-        return Object.FindObjectsOfType<GameObject>(true).First(go => go.name.ToLowerInvariant() == name.ToLowerInvariant()).GetComponent<T>();
+        return Find(name).GetComponent<T>();
     }
 
     public void Click(string name)

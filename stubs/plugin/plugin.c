@@ -3,7 +3,8 @@
  * libplugin.so. It exports only the functions SQGConnector calls and answers the protocol that
  * SQGConnector speaks. Callbacks come from the stand-in's own thread, as a real plugin's do.
  *
- *   DORVORIX_NAMES   comma-separated names to advertise while scanning (unset: "DorvoRix")
+ *   DORVORIX_NAMES   comma-separated names to advertise while scanning (unset: "DorvoRix";
+ *                    empty or ",": none)
  *   DORVORIX_SHOTS   file whose new lines become shots while armed:
  *                    speed hla vla spin axis side back path face attack loft
  *   DORVORIX_SERIAL  the device id read from 86602001-...
@@ -109,20 +110,27 @@ static int advertised(char names[][64], int max)
 
 static int16_t hundredths(float v) { return (int16_t)lroundf(v * 100.0f); }
 
+/* Lines already in the shots file when it is first seen, at _open or later, are old shots. */
+static void see_shots_file(const char *path)
+{
+    FILE *f = fopen(path, "r");
+    snprintf(s_shots_path, sizeof s_shots_path, "%s", path);
+    s_shots_offset = 0;
+    if (f && fseek(f, 0, SEEK_END) == 0)
+        s_shots_offset = ftell(f);
+    if (f)
+        fclose(f);
+}
+
 /* While armed, turns the next whole new line of DORVORIX_SHOTS into a shot; then disarms. */
 static void poll_shots(void)
 {
     const char *path = getenv("DORVORIX_SHOTS");
     if (!path || !*path)
         return;
+    if (strcmp(path, s_shots_path) != 0)
+        see_shots_file(path);
     FILE *f = fopen(path, "r");
-    if (strcmp(path, s_shots_path) != 0) {
-        /* Lines already in a file when it is first seen are old shots. */
-        snprintf(s_shots_path, sizeof s_shots_path, "%s", path);
-        s_shots_offset = 0;
-        if (f && fseek(f, 0, SEEK_END) == 0)
-            s_shots_offset = ftell(f);
-    }
     char line[512];
     if (!f)
         return;
@@ -210,6 +218,8 @@ int _open(void)
     s_scanning = s_connected = s_armed = 0;
     s_count = 0;
     s_running = 1;
+    if (getenv("DORVORIX_SHOTS"))
+        see_shots_file(getenv("DORVORIX_SHOTS"));
     int result = 0;
     if (!s_alive) {
         s_alive = 1;
@@ -276,6 +286,7 @@ int _connect(const uint16_t *addr, int addrLength)
 int _disconnect(void)
 {
     pthread_mutex_lock(&s_lock);
+    log_command("disconnect", 0, 0, 0);
     push(3, NULL);
     push(0, NULL);
     s_connected = s_armed = 0;
