@@ -111,7 +111,7 @@ namespace Unity.Services.UserReporting
                 File.WriteAllText(Path.Combine(folder, "report-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".txt"),
                     "Description: " + m_Description + Environment.NewLine + m_Fields + m_Attachments + "Screenshot: " + screenshot + Environment.NewLine);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 success = false;
             }
