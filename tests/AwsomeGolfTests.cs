@@ -8,7 +8,7 @@ public class AwsomeGolfTests
 {
     private const int k_Port = 922;
 
-    private static Harness Start(Simulator awsome)
+    private static Harness Start()
     {
         var run = new Harness();
         run.Player.Load("AwsomeGolf");
@@ -20,7 +20,7 @@ public class AwsomeGolfTests
     public void ConnectsAtStartBeatsEveryTenSecondsAndConnectsAgainAfterItWent()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             Assert.Equal(Color.green, run.Find<Image>("AwsomeGolf circle").color);
             run.Wait(9);
@@ -42,7 +42,7 @@ public class AwsomeGolfTests
     public void BluetoothConnectAndDisconnectSendTheDeviceStatus()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             run.ConnectDevice();
             run.Player.Click("Connect");
@@ -55,7 +55,7 @@ public class AwsomeGolfTests
     public void PlayerDataSetsTheClubOncePerChangeArmsAndIsAcked()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             run.ConnectDevice();
             awsome.Send(new { Command = "PlayerData", Handed = "Left", ClubType = "7 Iron" });
@@ -77,7 +77,7 @@ public class AwsomeGolfTests
     public void ArmAndDisarmDriveDetectionAndAreAcked()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             run.ConnectDevice();
             awsome.Send(new { Command = "Arm" });
@@ -93,7 +93,7 @@ public class AwsomeGolfTests
     public void ReadinessGoesOutOnlyWhenItChanges()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             run.ConnectDevice();
             awsome.Send(new { Command = "Arm" });
@@ -110,7 +110,7 @@ public class AwsomeGolfTests
     public void ShotAndClubDataGoOutAsOneClampedSendShotAndAFailedAckResendsIt()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             run.ConnectDevice();
             awsome.Send(new { Command = "Arm" });
@@ -137,7 +137,7 @@ public class AwsomeGolfTests
     public void DeviceInfoNamesTheDeviceOnlyWhileConnected()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             awsome.Send(new { Command = "GetDeviceInfo" });
             run.Until(() => awsome.Commands("DeviceInfo").Length == 1);
@@ -155,7 +155,7 @@ public class AwsomeGolfTests
     public void DisconnectDropsBluetoothAndShotCompleteIsLogged()
     {
         using (var awsome = new Simulator(k_Port))
-        using (var run = Start(awsome))
+        using (var run = Start())
         {
             run.ConnectDevice();
             awsome.Send(new { Command = "ShotComplete" });
