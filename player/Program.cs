@@ -177,10 +177,11 @@ public static class Program
             return null;
         }
 
+        private static readonly Dictionary<string, Color> s_ColorNames = new Dictionary<string, Color> { ["green"] = Color.green, ["red"] = Color.red, ["blue"] = Color.blue, ["black"] = Color.black, ["white"] = Color.white };
+
         private static string ColorName(Color color)
         {
-            var names = new Dictionary<string, Color> { ["green"] = Color.green, ["red"] = Color.red, ["blue"] = Color.blue, ["black"] = Color.black, ["white"] = Color.white };
-            return names.FirstOrDefault(n => n.Value.Equals(color)).Key ?? color.ToString();
+            return s_ColorNames.FirstOrDefault(n => n.Value.Equals(color)).Key ?? color.ToString();
         }
     }
 }
