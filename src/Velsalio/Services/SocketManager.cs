@@ -23,6 +23,7 @@ namespace Velsalio.Services
         private bool m_IsConnected = false;
 
         StringBuilder m_buffer = new StringBuilder();
+        private Decoder m_Decoder = Encoding.UTF8.GetDecoder();
         private byte[] responseData = new byte[256];
 
         public void AddHandler(ISocketMessageHandler handler)
@@ -45,7 +46,8 @@ namespace Velsalio.Services
 
         /// <summary>
         /// Runs until the peer closes the connection, a read fails or Disconnect clears the flag;
-        /// all other exceptions, including a bad host string, are swallowed by the outer catch.
+        /// any other exception, including a bad host string or a refused connection, is logged and
+        /// handlers are told the connection is down.
         /// </summary>
         public async Task StartClient(string host, int port)
         {
@@ -58,6 +60,9 @@ namespace Velsalio.Services
                     await m_Client.ConnectAsync(System.Net.IPAddress.Parse(host), port);
 
                     m_Stream = m_Client.GetStream();
+                    // Nothing of an earlier connection's partial data carries over.
+                    m_buffer.Clear();
+                    m_Decoder.Reset();
 
                     if (m_Handlers != null)
                     {
@@ -82,9 +87,11 @@ namespace Velsalio.Services
                                 break;
                             }
 
-                            // Bytes are decoded per read, so a multi-byte UTF-8 character split
-                            // across two reads decodes as replacement characters.
-                            m_buffer.Append( Encoding.UTF8.GetString(responseData, 0, bytesRead));
+                            // The decoder keeps the first bytes of a multi-byte UTF-8 character
+                            // split across two reads until the rest arrives.
+                            char[] chars = new char[m_Decoder.GetCharCount(responseData, 0, bytesRead)];
+                            m_Decoder.GetChars(responseData, 0, bytesRead, chars, 0);
+                            m_buffer.Append(chars);
 
                             string message;
                             // Drains every complete object now in the buffer; a partial object
@@ -114,8 +121,10 @@ namespace Velsalio.Services
              
 
             }
-            catch
+            catch (System.Exception e)
             {
+                Debug.LogException(e);
+                Disconnect();
             }
             
         }
@@ -128,6 +137,7 @@ namespace Velsalio.Services
             }
 
             m_IsConnected = false;
+            m_Stream = null;
 
             if (m_Handlers != null)
             {
@@ -159,16 +169,27 @@ namespace Velsalio.Services
         {
             string str = m_buffer.ToString();
 
-            // Text before the first '{' is never removed, so it stays at the front of the buffer.
+            // Text before the first '{' is separator text: dropped with the object, or alone when
+            // there is no '{'.
             int start = str.IndexOf('{');
             if (start == -1)
+            {
+                m_buffer.Clear();
                 return string.Empty;
+            }
 
             int end = -1;
             int braceCount = 0;
-            // Counts braces only; braces inside JSON string values are counted too.
+            bool inString = false;
+            // Braces inside JSON string values, and escaped quotes in them, are skipped.
             for (int i = start; i < str.Length; i++)
             {
+                if (str[i] == '"')
+                    inString = !inString;
+                if (inString && str[i] == '\\')
+                    i++;
+                if (inString)
+                    continue;
                 if (str[i] == '{')
                     braceCount++;
                 if (str[i] == '}')
@@ -186,8 +207,8 @@ namespace Velsalio.Services
 
             string str2 = str.Substring(start, end - start + 1);
 
-            // Example: buffer "x{a}{b" yields "{a}" and leaves "x{b".
-            m_buffer.Remove(start, end - start + 1);
+            // Example: buffer "x{a}{b" yields "{a}" and leaves "{b".
+            m_buffer.Remove(0, end + 1);
 
             return str2;
         }
