@@ -79,6 +79,8 @@ public class GSProShotMessage : IGSProMessageHandler
             cancellationToken.ThrowIfCancellationRequested();
             await Task.Delay(150);
         }
+        // An ack during the last delay ends the loop here too.
+        cancellationToken.ThrowIfCancellationRequested();
         Debug.Log("[##] Couldn't get a ack message from GSPro. Retry send shot message!");
         // The resend starts a new wait with the same token, so retries continue until cancelled.
         Send();
