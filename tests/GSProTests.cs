@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text;
 using TMPro;
@@ -41,6 +42,10 @@ public class GSProTests
             run.Until(() => run.Console.Contains("Disconnected from GSPro"));
             Assert.Equal(Color.red, run.Find<Image>("GSPro circle").color);
             Assert.True(Answers(run, "GSPro"));
+
+            // With nothing listening the refused connection is told as well.
+            run.Player.Click("GSPro");
+            run.Until(() => run.Console.Split('\n').Count(l => l.Trim() == "Disconnected from GSPro") == 2);
 
             using (new Simulator(k_Port))
             {
@@ -185,6 +190,27 @@ public class GSProTests
             Assert.Contains("getclub", run.Device);
             run.Shot("40 0 10 2500 0 0 2500 0 0 0 15");
             run.Until(() => gspro.Received.Any(m => (int)m["ShotNumber"] == 2 && (bool)m["ShotDataOptions"]["ContainsBallData"]));
+
+            // An answer in the last 150 ms of a 450 ms wait stops the resend too.
+            run.Wait(0.37);
+            sent = gspro.Received.Count(m => (bool)m["ShotDataOptions"]["ContainsBallData"]);
+            gspro.Send(new { Code = 200, Message = "Ball Data received" });
+            run.Wait(1);
+            Assert.Equal(sent, gspro.Received.Count(m => (bool)m["ShotDataOptions"]["ContainsBallData"]));
+        }
+    }
+
+    [Fact]
+    public void TextSplitAcrossTwoReadsArrivesWhole()
+    {
+        using (var gspro = new Simulator(k_Port))
+        using (var run = Start(gspro))
+        {
+            // The two bytes of the "é" lie on both sides of the 256-byte read.
+            string message = new string('a', 232) + "é";
+            gspro.Send(new { Code = 204, Message = message });
+            run.Wait(1);
+            Assert.Contains("OnResponseMessage::204, " + message, File.ReadAllText(Path.Combine(run.Folder, "Player.log")));
         }
     }
 
@@ -211,11 +237,13 @@ public class GSProTests
     public void SocketSplitsTheStreamIntoWholeJsonObjects()
     {
         var sockets = new SocketManager();
-        var buffer = new StringBuilder("x{\"a\":{\"b\":1}}{\"c\"");
+        var buffer = new StringBuilder("x{\"a\":{\"b\":1}}\n{\"c\"");
         Assert.Equal("{\"a\":{\"b\":1}}", sockets.GetJsonResponse(buffer));
         Assert.Equal(string.Empty, sockets.GetJsonResponse(buffer));
-        buffer.Append(":2}");
-        Assert.Equal("{\"c\":2}", sockets.GetJsonResponse(buffer));
-        Assert.Equal("x", buffer.ToString());
+        buffer.Append(":\"} {\\\"\"}\n");
+        Assert.Equal("{\"c\":\"} {\\\"\"}", sockets.GetJsonResponse(buffer));
+        // Separators between objects are dropped, not kept.
+        Assert.Equal(string.Empty, sockets.GetJsonResponse(buffer));
+        Assert.Equal(string.Empty, buffer.ToString());
     }
 }
