@@ -54,12 +54,11 @@ namespace Velsalio.Services
             CharacteristicValueChangedHandler cbHandler);
 
         /// <summary>
-        /// Raw-byte variant; SizeParamIndex = 1 marshals value with the length in parameter 1,
-        /// which is uuidLength, not valueLength.
+        /// Raw-byte variant; SizeParamIndex = 3 marshals value with its length, valueLength.
         /// </summary>
         public delegate void NotificationHandler(
             [In][MarshalAs(UnmanagedType.LPWStr)] string uuid, int uuidLength,
-            [In][MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] byte[] value, int valueLength);
+            [In][MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] byte[] value, int valueLength);
 
         [DllImport("plugin", CallingConvention = CallingConvention.Cdecl)]
         public static extern int _setNotificationHandler(

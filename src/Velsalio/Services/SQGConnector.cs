@@ -31,8 +31,8 @@ namespace Velsalio.Services
         private bool m_bSendShotData = false;
 
         /// <summary>
-        /// Shared sequence counter; each command stores its low 8 bits, so ids wrap from 255 back
-        /// to 0.
+        /// Shared sequence counter, taken atomically; each command stores its low 8 bits, so ids
+        /// wrap from 255 back to 0.
         /// </summary>
         private int _tx_id = 0;
 
@@ -157,12 +157,13 @@ namespace Velsalio.Services
             if (m_bInitialized == false)
                 return;
 
-            // Scanning is stopped before connecting, but m_bIsScanning is left true.
+            // Scanning is stopped before connecting.
             if (m_bIsScanning)
             {
                 try
                 {
                     DorvoRixBluetooth._stopScan();
+                    m_bIsScanning = false;
                 }
                 catch (System.Exception e)
                 {
@@ -201,7 +202,7 @@ namespace Velsalio.Services
         public void Detect(int mode)
         {
             _cmd_msg_detect[0] = 0x81;
-            _cmd_msg_detect[1] = (byte)(_tx_id++ & 0xff);
+            _cmd_msg_detect[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
             _cmd_msg_detect[2] = (byte)mode;
 
             this.m_bIsDetecting = mode == 1; 
@@ -258,7 +259,7 @@ namespace Velsalio.Services
         public void SetClub(int handed, int club_sel, int club_num)
         {
             _cmd_msg_club[0] = 0x82;
-            _cmd_msg_club[1] = (byte)(_tx_id++ & 0xff);
+            _cmd_msg_club[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
             _cmd_msg_club[2] = (byte)club_num;
             _cmd_msg_club[3] = (byte)club_sel;
             _cmd_msg_club[4] = (byte)handed;
@@ -271,7 +272,7 @@ namespace Velsalio.Services
             m_bSendClubData = false;
 
             _cmd_msg_getclub[0] = 0x87;
-            _cmd_msg_getclub[1] = (byte)(_tx_id++ & 0xff);
+            _cmd_msg_getclub[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
 
             SendCommand(_cmd_msg_getclub);
         }
@@ -280,17 +281,22 @@ namespace Velsalio.Services
         {
             // Every command frame starts with 17, the same header value the notification decoder
             // matches.
-            _tx_cmd[0] = 17;
-
-            Array.Copy(cmd, 0, _tx_cmd, 1, cmd.Length);
-
-            try
+            // The frame buffer is shared by every thread that sends, so one frame is built and
+            // written at a time.
+            lock (_tx_cmd)
             {
-                DorvoRixBluetooth._write(k_WriteUUID, k_WriteUUID.Length, _tx_cmd, _tx_cmd.Length);
-            }
-            catch (System.Exception e)
-            {
-                Debug.LogException(e);
+                _tx_cmd[0] = 17;
+
+                Array.Copy(cmd, 0, _tx_cmd, 1, cmd.Length);
+
+                try
+                {
+                    DorvoRixBluetooth._write(k_WriteUUID, k_WriteUUID.Length, _tx_cmd, _tx_cmd.Length);
+                }
+                catch (System.Exception e)
+                {
+                    Debug.LogException(e);
+                }
             }
         }
 
@@ -343,8 +349,8 @@ namespace Velsalio.Services
                     if (!m_bIsConnected)
                     {
                         m_bIsConnected = true;
-                        // Sends a status command every 3 s until disconnected; this runs off the
-                        // main thread and shares _tx_id and the command buffers unsynchronized.
+                        // Sends a status command every 3 s until disconnected, off the main
+                        // thread; SendCommand writes one frame at a time.
                         Task.Run(async () =>
                         {
                             while (m_bIsConnected)
@@ -352,7 +358,7 @@ namespace Velsalio.Services
                                 await Task.Delay(3000);
 
                                 _cmd_msg_status[0] = 0x83;
-                                _cmd_msg_status[1] = (byte)(_tx_id++ & 0xff);
+                                _cmd_msg_status[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
                                 SendCommand(_cmd_msg_status);
                             }
                         });
