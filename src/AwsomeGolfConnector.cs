@@ -50,6 +50,11 @@ public class AwsomeGolfConnector : ISocketMessageHandler
         m_SocketManager.StartClient(k_host, k_port);
     }
 
+    public void Disconnect()
+    {
+        m_SocketManager.Disconnect();
+    }
+
     public void SendMessage(string json)
     {
         try

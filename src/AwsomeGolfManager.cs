@@ -91,10 +91,11 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
     private void OnDestroy()
     {
         // The Unity null check on this guards against a destroyed object; handlers are removed so
-        // no callbacks reach a dead component.
+        // no callbacks reach a dead component, and the simulator link is closed.
         if (m_AwsomeConnector != null && this != null)
         {
             m_AwsomeConnector.RemoveHandler(this);
+            m_AwsomeConnector.Disconnect();
         }
 
         if (m_SQGConnector != null && this != null)
@@ -501,6 +502,11 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
             m_SQGConnector.StopScan();
             UpdateConsoleLog("Stop scan ...");
             scanButtonText.text = "Scan";
+            if (bleScanTimeCouroutine != null)
+            {
+                StopCoroutine(bleScanTimeCouroutine);
+                bleScanTimeCouroutine = null;
+            }
         }
 
         // Connects to whatever name the dropdown caption shows; an empty caption means no device

@@ -57,6 +57,11 @@ public class GSProConnector : ISocketMessageHandler
         m_SocketManager.StartClient(k_host, k_port);
     }
 
+    public void Disconnect()
+    {
+        m_SocketManager.Disconnect();
+    }
+
     public void SendMessage(ShotData shotData)
     {
         try

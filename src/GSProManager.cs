@@ -161,6 +161,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         if (m_GSProConnector != null && this != null)
         {
             m_GSProConnector.RemoveHandler(this);
+            m_GSProConnector.Disconnect();
         }
 
         if (m_SQGConnector != null && this != null)
@@ -430,6 +431,11 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
                 m_SQGConnector.StopScan();
                 UpdateConsoleLog("Stop scan ...");
                 scanButtonText.text = "Scan";
+                if (bleScanTimeCouroutine != null)
+                {
+                    StopCoroutine(bleScanTimeCouroutine);
+                    bleScanTimeCouroutine = null;
+                }
             }
          
             // Connects by the caption text, i.e. the name shown in the dropdown; an empty caption
