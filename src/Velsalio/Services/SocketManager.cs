@@ -89,9 +89,8 @@ namespace Velsalio.Services
 
                             // The decoder keeps the first bytes of a multi-byte UTF-8 character
                             // split across two reads until the rest arrives.
-                            char[] chars = new char[m_Decoder.GetCharCount(responseData, 0, bytesRead)];
-                            m_Decoder.GetChars(responseData, 0, bytesRead, chars, 0);
-                            m_buffer.Append(chars);
+                            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+                            m_buffer.Append(chars, 0, m_Decoder.GetChars(responseData, 0, bytesRead, chars, 0));
 
                             string message;
                             // Drains every complete object now in the buffer; a partial object
