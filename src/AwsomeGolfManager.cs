@@ -404,7 +404,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
 
     #region Awsome Connection
 
-    public void OnTCPCOnnectionStateChanged(bool isConnected)
+    public void OnTCPConnectionStateChanged(bool isConnected)
     {
         UpdateAwsomeCircleColor(isConnected);
         if (isConnected)

@@ -87,12 +87,12 @@ public class GSProConnector : ISocketMessageHandler
         {
             for (int i = 0; i < m_Handlers.Count; i++)
             {
-                m_Handlers[i].OnTCPCOnnectionStateChanged(isConnect);
+                m_Handlers[i].OnTCPConnectionStateChanged(isConnect);
             }
         }
     }
 
-    public void OnRecievedMessage(string message, int length)
+    public void OnReceivedMessage(string message, int length)
     {
         try
         {

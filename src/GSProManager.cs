@@ -338,7 +338,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         }
     }
 
-    void IGSProMessageHandler.OnTCPCOnnectionStateChanged(bool isConnected)
+    void IGSProMessageHandler.OnTCPConnectionStateChanged(bool isConnected)
     {
         UpdateGSProCircleColor(isConnected);
 

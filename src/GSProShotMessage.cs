@@ -56,7 +56,7 @@ public class GSProShotMessage : IGSProMessageHandler
 
     public void OnRoundEndedSignal(){}
 
-    public void OnTCPCOnnectionStateChanged(bool isConnected){}
+    public void OnTCPConnectionStateChanged(bool isConnected){}
 
     public void Send()
     {

@@ -7,7 +7,7 @@ public interface IAwsomeGolfMessageHandler
     void OnReadySignal();
     void OnRoundEndedSignal();
 
-    void OnTCPCOnnectionStateChanged(bool isConnected);
+    void OnTCPConnectionStateChanged(bool isConnected);
 
     void OnResponseMessage(int code, string message);
 }

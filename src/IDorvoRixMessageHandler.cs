@@ -9,5 +9,5 @@ public interface IDorvoRixMessageHandler
     void OnDisconnectMessage();
     void OnGetDeviceInfoMessage();
     void OnAckMessage(string received, string status);
-    void OnTCPCOnnectionStateChanged(bool isConnected);
+    void OnTCPConnectionStateChanged(bool isConnected);
 }

@@ -11,7 +11,7 @@ namespace Velsalio.Services
         void OnReadySignal();
         void OnRoundEndedSignal();
 
-        void OnTCPCOnnectionStateChanged(bool isConnected);
+        void OnTCPConnectionStateChanged(bool isConnected);
 
         void OnResponseMessage(int code, string message);
     }

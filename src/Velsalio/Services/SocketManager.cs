@@ -102,7 +102,7 @@ namespace Velsalio.Services
                                     if (m_Handlers != null)
                                     {
                                         for (int i = 0; i < m_Handlers.Count; i++)
-                                            m_Handlers[i].OnRecievedMessage(message, bytesRead);
+                                            m_Handlers[i].OnReceivedMessage(message, bytesRead);
                                     }
                                 }
 
