@@ -58,7 +58,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
     private readonly float k_ms2mph = 2.23694f;
     #endregion
 
-    private Coroutine bleScanTimeCouroutine;
+    private Coroutine bleScanTimeCoroutine;
 
     #region Unity Lifecycle
 
@@ -119,8 +119,8 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
 
         // Tells the simulator the device is present; sent only while the simulator socket is up,
         // otherwise dropped, not queued.
-        var ack = new SQGDeviceStatus("True", "Ok");
-        string serializedJson = JsonConvert.SerializeObject(ack);
+        var deviceStatus = new SQGDeviceStatus("True", "Ok");
+        string serializedJson = JsonConvert.SerializeObject(deviceStatus);
         if (m_AwsomeConnector != null && m_AwsomeConnector.IsConnected)
         {
             m_AwsomeConnector.SendMessage(serializedJson);
@@ -133,8 +133,8 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         UpdateBTConnectButtonState(false);
         UpdateConsoleLog("Disconnected bluetooth");
 
-        var ack = new SQGDeviceStatus("False", "Ok");
-        string serializedJson = JsonConvert.SerializeObject(ack);
+        var deviceStatus = new SQGDeviceStatus("False", "Ok");
+        string serializedJson = JsonConvert.SerializeObject(deviceStatus);
         if (m_AwsomeConnector != null && m_AwsomeConnector.IsConnected)
         {
             m_AwsomeConnector.SendMessage(serializedJson);
@@ -144,12 +144,12 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
 
     public void OnScanResult(string addr, int addrLength, string name, int nameLength, int rssi)
     {
-        UpdateBTItmeDropdown(name);
+        UpdateBTItemDropdown(name);
         // Any scan result cancels the 10 second timeout, so the timeout only fires when nothing at
         // all was found.
-        if (bleScanTimeCouroutine != null)
+        if (bleScanTimeCoroutine != null)
         {
-            StopCoroutine(bleScanTimeCouroutine);
+            StopCoroutine(bleScanTimeCoroutine);
         }        
     }
     #endregion
@@ -267,7 +267,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
     {
         Debug.Log("OnPlayerDataMessage:: " + handed + ", " + clubType);
         // Any value other than "Left" counts as right-handed (0).
-        var tmp = handed.Equals("Left") ? 1 : 0;
+        var handedCode = handed.Equals("Left") ? 1 : 0;
         // Returns before the ack, so an empty club name gets no reply.
         if (string.IsNullOrEmpty(clubType))
         {
@@ -279,10 +279,10 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         {
             // SetClub is called only when handedness or club settings change; the -1 start values
             // force the first call.
-            if (m_Handed != tmp || m_ClubNum != clubInfo.num || m_RealSel != clubInfo.realSel)
+            if (m_Handed != handedCode || m_ClubNum != clubInfo.num || m_RealSel != clubInfo.realSel)
             {
-                m_SQGConnector.SetClub(tmp, clubInfo.realSel, clubInfo.num);
-                m_Handed = tmp;
+                m_SQGConnector.SetClub(handedCode, clubInfo.realSel, clubInfo.num);
+                m_Handed = handedCode;
                 m_ClubNum = clubInfo.num;
                 m_RealSel = clubInfo.realSel;
             }
@@ -381,19 +381,19 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
     public void OnGetDeviceInfoMessage()
     {
         // Both stay empty when the device is not connected, and the reply is still sent.
-        string devicieType = string.Empty;
-        string deieceUdid = string.Empty;
+        string deviceType = string.Empty;
+        string deviceUdid = string.Empty;
 
         if (m_SQGConnector != null && m_SQGConnector.IsConnected)
         {
-            devicieType = "DorvoRix";
-            deieceUdid = m_SQGConnector.GetDeviceUuid();
+            deviceType = "DorvoRix";
+            deviceUdid = m_SQGConnector.GetDeviceUuid();
         }
 
-        Debug.Log("OnGetDeviceInfoMessage:: " + devicieType + ", " + deieceUdid);
+        Debug.Log("OnGetDeviceInfoMessage:: " + deviceType + ", " + deviceUdid);
 
-        var ack = new SQGDeviceInfo(devicieType, deieceUdid);
-        string serializedJson = JsonConvert.SerializeObject(ack);
+        var deviceInfo = new SQGDeviceInfo(deviceType, deviceUdid);
+        string serializedJson = JsonConvert.SerializeObject(deviceInfo);
 
         if (m_AwsomeConnector != null && m_AwsomeConnector.IsConnected)
         {
@@ -412,15 +412,15 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
             UpdateConsoleLog("Connected AwsomeGolf");
             awsomeConnectButton.enabled = false;
 
-            if (isConnected && m_AwsomeConnector.IsConnected)
+            if (m_AwsomeConnector.IsConnected)
             {
                 // Heartbeat every 10 seconds on a worker thread; it ends once the connector
                 // reports disconnected.
                 System.Threading.Tasks.Task.Run(async () =>
                 {
-                    var ack = new SQGMessage();
-                    ack.Command = "HeartBeat";
-                    string serializedJson = JsonConvert.SerializeObject(ack);
+                    var heartBeat = new SQGMessage();
+                    heartBeat.Command = "HeartBeat";
+                    string serializedJson = JsonConvert.SerializeObject(heartBeat);
 
                     while (m_AwsomeConnector != null && m_AwsomeConnector.IsConnected)
                     {
@@ -448,10 +448,10 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
             m_SQGConnector.StopScan();
             UpdateConsoleLog("Stop scan ...");
             UpdateBTScanButtonState(false);
-            if (bleScanTimeCouroutine != null)
+            if (bleScanTimeCoroutine != null)
             {
-                StopCoroutine(bleScanTimeCouroutine);
-                bleScanTimeCouroutine = null;
+                StopCoroutine(bleScanTimeCoroutine);
+                bleScanTimeCoroutine = null;
             }
         }
         else
@@ -460,7 +460,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
             UpdateConsoleLog("Start scan ...");
             UpdateBTScanButtonState(true);
 
-            bleScanTimeCouroutine = StartCoroutine(CheckBleConnectTimeOutCoroutine());
+            bleScanTimeCoroutine = StartCoroutine(CheckBleConnectTimeOutCoroutine());
         }
     }
 
@@ -502,10 +502,10 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
             m_SQGConnector.StopScan();
             UpdateConsoleLog("Stop scan ...");
             scanButtonText.text = "Scan";
-            if (bleScanTimeCouroutine != null)
+            if (bleScanTimeCoroutine != null)
             {
-                StopCoroutine(bleScanTimeCouroutine);
-                bleScanTimeCouroutine = null;
+                StopCoroutine(bleScanTimeCoroutine);
+                bleScanTimeCoroutine = null;
             }
         }
 
@@ -549,21 +549,21 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         consolText.text = m_Log.ToString();
     }
 
-    private void UpdateBTItmeDropdown(string name)
+    private void UpdateBTItemDropdown(string name)
     {
-        bool isContaion = false;
+        bool isAdded = false;
         for (int i = 0; i < dropdown.options.Count; i++)
         {
             // Names already listed are skipped, so repeat advertisements from one device add one
             // entry.
             if (dropdown.options[i].text.Equals(name))
             {
-                isContaion = true;
+                isAdded = true;
                 break;
             }
         }
 
-        if (isContaion)
+        if (isAdded)
         {
             return;
         }

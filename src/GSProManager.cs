@@ -93,7 +93,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
     /// </summary>
     private readonly float k_ms2mph = 2.23694f;
 
-    Coroutine bleScanTimeCouroutine;
+    Coroutine bleScanTimeCoroutine;
 
     /// <summary>
     /// Maps simulator club codes to monitor club settings. LW reuses the SW entry, and unknown
@@ -200,12 +200,12 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
 
     public void OnScanResult(string addr, int addrLength, string name, int nameLength, int rssi)
     {
-        UpdateBTItmeDropdown(name);
+        UpdateBTItemDropdown(name);
         // The first scan result ends the 10 second "nothing found" timeout. The field is not
         // cleared, so a later stop may call StopCoroutine again on the finished coroutine.
-        if(bleScanTimeCouroutine != null)
+        if(bleScanTimeCoroutine != null)
         {
-            StopCoroutine(bleScanTimeCouroutine);
+            StopCoroutine(bleScanTimeCoroutine);
         }
     }
 
@@ -384,9 +384,9 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
             m_SQGConnector.StopScan();
             UpdateConsoleLog("Stop scan ...");
             UpdateBTScanButtonState(false);
-            if(bleScanTimeCouroutine != null) {
-                StopCoroutine(bleScanTimeCouroutine);
-                bleScanTimeCouroutine = null;
+            if(bleScanTimeCoroutine != null) {
+                StopCoroutine(bleScanTimeCoroutine);
+                bleScanTimeCoroutine = null;
             }
         }
         else
@@ -395,7 +395,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
             UpdateConsoleLog("Start scan ...");
             UpdateBTScanButtonState(true);
             // Starts the 10 second guard that stops the scan if nothing is found.
-            bleScanTimeCouroutine = StartCoroutine(CheckBleConnectTimeOutCoroutine());
+            bleScanTimeCoroutine = StartCoroutine(CheckBleConnectTimeOutCoroutine());
         }
     }
 
@@ -431,10 +431,10 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
                 m_SQGConnector.StopScan();
                 UpdateConsoleLog("Stop scan ...");
                 scanButtonText.text = "Scan";
-                if (bleScanTimeCouroutine != null)
+                if (bleScanTimeCoroutine != null)
                 {
-                    StopCoroutine(bleScanTimeCouroutine);
-                    bleScanTimeCouroutine = null;
+                    StopCoroutine(bleScanTimeCoroutine);
+                    bleScanTimeCoroutine = null;
                 }
             }
          
@@ -474,7 +474,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         consolText.text = m_Log.ToString();
     }
 
-    private void UpdateBTItmeDropdown(string name)
+    private void UpdateBTItemDropdown(string name)
     {
         bool isAdded = false;
         // Skips names already listed so repeated scan results add no duplicates.

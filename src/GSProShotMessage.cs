@@ -11,7 +11,7 @@ public class GSProShotMessage : IGSProMessageHandler
 {
     private ShotData m_ShotData;
     private GSProConnector m_GSProConnector;
-    private System.Threading.CancellationTokenSource m_CanlleationToken = new System.Threading.CancellationTokenSource();
+    private System.Threading.CancellationTokenSource m_CancellationToken = new System.Threading.CancellationTokenSource();
 
     public GSProShotMessage(GSProConnector connector, BalllData ballData , int shotNumber)
     {
@@ -50,7 +50,7 @@ public class GSProShotMessage : IGSProMessageHandler
         if (code == 200)
         {
             m_GSProConnector.RemoveHandler(this);
-            m_CanlleationToken.Cancel();
+            m_CancellationToken.Cancel();
         }
     }
 
@@ -68,7 +68,7 @@ public class GSProShotMessage : IGSProMessageHandler
         }
         // Not awaited. Cancellation surfaces as an exception inside the task, which ends the retry
         // loop.
-        WaitForResponse(m_CanlleationToken.Token);
+        WaitForResponse(m_CancellationToken.Token);
     }
 
     private async Task WaitForResponse(System.Threading.CancellationToken cancellationToken)
