@@ -318,9 +318,9 @@ namespace Velsalio.Services
         /// </summary>
         private void OnConnectionStateChanged(int state)
         {
-            switch (state)
+            switch ((ConnectionStatus)state)
             {
-                case 0: // disconnected
+                case ConnectionStatus.DISCONNECTED:
                     m_bIsConnected = false;
                     if (m_Handlers != null)
                     {
@@ -329,10 +329,10 @@ namespace Velsalio.Services
                     }
                     break;
 
-                case 1: // connecting
+                case ConnectionStatus.CONNECTING:
                     break;
 
-                case 2: // connected
+                case ConnectionStatus.CONNECTED:
                     if (m_Handlers != null)
                     {
                         for (int i = 0; i < m_Handlers.Count; i++)
@@ -365,7 +365,7 @@ namespace Velsalio.Services
                     }
                     break;
 
-                case 3: // disconnecting
+                case ConnectionStatus.DISCONNECTING:
                     break;
             }
         }
