@@ -97,13 +97,10 @@ namespace Velsalio.Services
                             // stays buffered until later reads close it.
                             while ((message = GetJsonResponse(m_buffer)) != string.Empty)
                             {
-                                if (message != string.Empty)
+                                if (m_Handlers != null)
                                 {
-                                    if (m_Handlers != null)
-                                    {
-                                        for (int i = 0; i < m_Handlers.Count; i++)
-                                            m_Handlers[i].OnReceivedMessage(message, bytesRead);
-                                    }
+                                    for (int i = 0; i < m_Handlers.Count; i++)
+                                        m_Handlers[i].OnReceivedMessage(message, bytesRead);
                                 }
 
                                 // Blocks the calling thread for 100 ms per dispatched message.
@@ -164,16 +161,16 @@ namespace Velsalio.Services
         /// Extracts the first balanced {...} object and removes it from the buffer; returns empty
         /// when there is no '{' or the braces do not close yet.
         /// </summary>
-        public string GetJsonResponse(StringBuilder m_buffer)
+        public string GetJsonResponse(StringBuilder buffer)
         {
-            string str = m_buffer.ToString();
+            string str = buffer.ToString();
 
             // Text before the first '{' is separator text: dropped with the object, or alone when
             // there is no '{'.
             int start = str.IndexOf('{');
             if (start == -1)
             {
-                m_buffer.Clear();
+                buffer.Clear();
                 return string.Empty;
             }
 
@@ -204,12 +201,12 @@ namespace Velsalio.Services
             if (end == -1)
                 return string.Empty;
 
-            string str2 = str.Substring(start, end - start + 1);
+            string json = str.Substring(start, end - start + 1);
 
             // Example: buffer "x{a}{b" yields "{a}" and leaves "{b".
-            m_buffer.Remove(0, end + 1);
+            buffer.Remove(0, end + 1);
 
-            return str2;
+            return json;
         }
     }
 }
