@@ -136,10 +136,10 @@ public class UserReportingManager : MonoBehaviour
     private IEnumerator ShowPopup(bool success)
     {
         GameObject popup = success ? successPopup : errorPopup;
-        popup.gameObject.SetActive(true);
+        popup.SetActive(true);
         yield return new WaitForSeconds(2.0f);
         blackImage.SetActive(false);
-        popup.gameObject.SetActive(false);
+        popup.SetActive(false);
         if (success)
         {
             Cancel();

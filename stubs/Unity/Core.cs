@@ -53,7 +53,6 @@ namespace UnityEngine
         private readonly List<Component> m_Components = new List<Component>();
 
         public bool activeSelf { get; private set; } = true;
-        public GameObject gameObject { get { return this; } }
 
         public GameObject(string name)
         {
